@@ -33,6 +33,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     private const string PatchesPath = "/Applications/The Miracle.app/Contents/MacOS/tmpatches/";
+    private static readonly string UpdatesUrl = Environment.GetEnvironmentVariable("TM_UPDATES_URL") ?? "https://updates.example";
     
     private readonly TextBox _mainscroll = MainWindow.Instance.Get<TextBox>("MainText");
     private readonly Version _updaterVersion = new ("1.1.1");
@@ -220,7 +221,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
             ButtonActivation = false;
             if (_clientVersion != _patchlist[i].PatchId)
             {
-                var (minUpdater, dict) = await PatchFiles($"https://updates.example/tmpatches/{_patchlist[i].PatchUrl}");
+                var (minUpdater, dict) = await PatchFiles($"{UpdatesUrl}/tmpatches/{_patchlist[i].PatchUrl}");
                 _minUpdaterVersion = minUpdater;
                 if (dict != null && _minUpdaterVersion != null) // if null something went wrong
                 {
@@ -239,7 +240,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
 
                     using (var client = new HttpClient())
                     {
-                        var patches = dict.ToDictionary(patch => patch.Key, patch => $"https://updates.example/tmpatches/{_patchlist[i].PatchUrl}/{patch.Key}");
+                        var patches = dict.ToDictionary(patch => patch.Key, patch => $"{UpdatesUrl}/tmpatches/{_patchlist[i].PatchUrl}/{patch.Key}");
                         
                         foreach (var patch in patches)
                         {
@@ -460,7 +461,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     {
         var client =
             new PatchServiceSoapClient(
-                Endpoint, "https://updates.example/webservice/PatchService.asmx");
+                Endpoint, $"{UpdatesUrl}/webservice/PatchService.asmx");
         return client.PatchDeltaAsync(clientVersion).Result.Body.PatchDeltaResult.ToList();
     }
 
