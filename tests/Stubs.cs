@@ -75,10 +75,10 @@ public static class Stubs
         }
     }
 
-    public static async Task Until(Func<bool> condition, int seconds = 30)
+    public static async Task Until(Func<bool> condition)
     {
         var watch = Stopwatch.StartNew();
-        while (!condition() && watch.Elapsed.TotalSeconds < seconds)
+        while (!condition() && watch.Elapsed.TotalSeconds < 30)
             await Task.Delay(50);
     }
 

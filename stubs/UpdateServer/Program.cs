@@ -1,5 +1,5 @@
 // Stand-in for the update server: the PatchService SOAP web service and the patch files, served from a folder.
-// dotnet run --project stubs/UpdateServer -- --site stubs/site --urls http://127.0.0.1:5080
+// dotnet run --project stubs/UpdateServer -- --site "$PWD/stubs/site" --urls http://127.0.0.1:5080
 using System.Xml.Linq;
 using Microsoft.Extensions.FileProviders;
 
