@@ -81,8 +81,19 @@ public class MainWindowViewModel : INotifyPropertyChanged
         await Task.Delay(100);
         if (int.TryParse(ClientPatchVersion()[2], out _clientVersion))
         {
-            _patchlist = CheckPatchDelta(_clientVersion);
-            _serverVersion = _patchlist.Max((patch) => patch.PatchId);
+            try
+            {
+                _patchlist = CheckPatchDelta(_clientVersion);
+                _serverVersion = _patchlist.Max((patch) => patch.PatchId);
+            }
+            catch (Exception ex)
+            {
+                RecapText = _stringB.AppendLine($"Errore nel contattare il server: {ex.Message}").ToString();
+                RecapText = _stringB.AppendLine("Puoi avviare il gioco ma non sei aggiornato!").ToString();
+                ButtonText = "Avvia il gioco";
+                ButtonActivation = true;
+                return;
+            }
             
             RecapText = _stringB.AppendLine($"Versione corrente: {_clientVersion.ToString()}").ToString();
             RecapText = _stringB.AppendLine($"Versione remota: {_serverVersion.ToString()}\n").ToString();
@@ -132,16 +143,13 @@ public class MainWindowViewModel : INotifyPropertyChanged
                         Arguments = _selfupdateargs
                     };
                     Process.Start(startInfo);
+                    Process.GetCurrentProcess().Kill();
                 }
                 catch (Exception ex)
                 {
                     RecapText = _stringB.AppendLine("\nErrore nell'avvio del Self-Updater, riprova o riscarica la cartella di gioco.").ToString();
                     RecapText = _stringB.AppendLine($"\nErrore: {ex.Message}").ToString();
                     _mainscroll.CaretIndex = _mainscroll.Text.Length;
-                }
-                finally
-                {
-                    Process.GetCurrentProcess().Kill();
                 }
                 
                 break;
@@ -245,7 +253,17 @@ public class MainWindowViewModel : INotifyPropertyChanged
                         foreach (var patch in patches)
                         {
                             RecapText = _stringB.Append($"Downloading: {patch.Key}").ToString();
-                            await DownloadFileAsync(client, patch.Key, patch.Value);
+                            try
+                            {
+                                await DownloadFileAsync(client, patch.Key, patch.Value);
+                            }
+                            catch (Exception ex)
+                            {
+                                RecapText = _stringB.AppendLine($"...errore: {ex.Message}").ToString();
+                                _mainscroll.CaretIndex = _mainscroll.Text.Length;
+                                _minUpdaterVersion = null;
+                                return;
+                            }
                             RecapText = _stringB.Append("...done!\n").ToString();
                             _mainscroll.CaretIndex = _mainscroll.Text.Length;
                         }
@@ -255,7 +273,11 @@ public class MainWindowViewModel : INotifyPropertyChanged
                     
                     _currentPatch = _patchlist[i].PatchId;
 
-                    await ApplyPatches(_currentPatch, dict);
+                    if (!await ApplyPatches(_currentPatch, dict))
+                    {
+                        _minUpdaterVersion = null;
+                        return;
+                    }
                 }
                 else
                 {
@@ -272,7 +294,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
         return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
     }
     
-    private async Task ApplyPatches(int patch, IReadOnlyDictionary<string, string> patchHash)
+    private async Task<bool> ApplyPatches(int patch, IReadOnlyDictionary<string, string> patchHash)
     {
         try
         {
@@ -364,6 +386,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
                             {
                                 // All attempts failed.
                                 RecapText = _stringB.AppendLine("...update fallito.\n").ToString();
+                                return false;
                             }
                         } // Error usually dealing with file not being rewritable
                         catch (IOException ex)
@@ -377,7 +400,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
                             {
                                 RecapText = _stringB.AppendLine($"Errore nel patchare: {ex.Message}. Fallito!").ToString();
                                 _mainscroll.CaretIndex = _mainscroll.Text.Length;
-                                return;
+                                return false;
                             }
                         }
                         attempt++;
@@ -402,17 +425,19 @@ public class MainWindowViewModel : INotifyPropertyChanged
                 file.Delete();
             }    
             
-            var currentVersionFile = await File.ReadAllTextAsync("/Applications/The Miracle.app/Contents/MacOS/patchversion.txt");
-            currentVersionFile = currentVersionFile.Replace(_clientVersion.ToString(), patch.ToString());
+            var currentVersionFile = (await File.ReadAllTextAsync("/Applications/The Miracle.app/Contents/MacOS/patchversion.txt")).Split('\n');
+            currentVersionFile[1] = currentVersionFile[1].Replace(_clientVersion.ToString(), patch.ToString());
             
-            await File.WriteAllTextAsync("/Applications/The Miracle.app/Contents/MacOS//patchversion.txt", currentVersionFile);
+            await File.WriteAllTextAsync("/Applications/The Miracle.app/Contents/MacOS//patchversion.txt", string.Join('\n', currentVersionFile));
             _clientVersion = patch;
             RecapText = _stringB.AppendLine().ToString();
+            return true;
         }
         catch (Exception ex)
         {
             RecapText = _stringB.AppendLine($"Errore nel patchare: {ex.Message}. Stack trace: {ex.StackTrace}").ToString();
             _mainscroll.CaretIndex = _mainscroll.Text.Length;
+            return false;
         }
     }
 
@@ -422,13 +447,15 @@ public class MainWindowViewModel : INotifyPropertyChanged
             Directory.CreateDirectory(PatchesPath);
         
         var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
 
         if (response.Content.Headers.ContentLength.HasValue)
         {
             DownloadSize = response.Content.Headers.ContentLength.Value;
         }
+        DownloadProgress = 0;
 
-        await using var fs = new FileStream(PatchesPath + filename, FileMode.OpenOrCreate);
+        await using var fs = new FileStream(PatchesPath + filename, FileMode.Create);
         await using var s = await response.Content.ReadAsStreamAsync();
         var buffer = new byte[2048];
         int count;
@@ -469,7 +496,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     {
         try
         {
-            HttpClient wc = new();
+            using HttpClient wc = new();
             var data = await wc.GetStringAsync(dirpath + "/patches.txt");
             var mydata = data.Split(';');
             var version = new Version(mydata[0]);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
@@ -26,6 +27,11 @@ public class UpdaterTests
         (_, viewModel) = await Open();
         Assert.Contains("Errore nel file \"patchversion.txt\"", viewModel.RecapText);
         Assert.Equal("Avvia il gioco", viewModel.ButtonText);
+
+        Lay(site: patches => Directory.Delete(patches, true));
+        (_, viewModel) = await Open();
+        Assert.Contains("Errore nel contattare il server", viewModel.RecapText);
+        Assert.Equal("Avvia il gioco", viewModel.ButtonText);
     }
 
     [AvaloniaFact]
@@ -44,19 +50,39 @@ public class UpdaterTests
         Assert.Contains("Tutte le patch sono state completate.", viewModel.RecapText);
     }
 
-    // Patch 51 of the sample site, with its list replaced (null: no list); {hash} is the install's readme as it is.
+    [AvaloniaFact]
+    public async Task PatchAll_OverwritesALongerFileLeftInTmpatches()
+    {
+        Lay(51);
+        Directory.CreateDirectory(Install + "tmpatches");
+        using (var stale = ZipFile.Open(Install + "tmpatches/extra.zip", ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(stale.CreateEntry("news.txt", CompressionLevel.NoCompression).Open()))
+            writer.Write(new string('x', 1000));
+        var (_, viewModel) = await Open();
+        viewModel.ButtonClicked();
+        await Until(() => viewModel.ButtonText == "Avvia il gioco");
+
+        Assert.Equal("Patch 52.\n", File.ReadAllText(Install + "news.txt"));
+        Assert.Equal("client version 1.0.3\npatch version 52\n", File.ReadAllText(Install + "patchversion.txt"));
+    }
+
+    // Patch 51 of the sample site, with its list replaced (null: no list) and a broken.zip beside it;
+    // {hash} is the install's readme as it is.
     [AvaloniaTheory]
-    [InlineData("1.1.1;readme.txt.bin,{hash}", "Skipping readme.txt, già patchato.", "Avvia il gioco")]
-    [InlineData("1.1.1;readme.txt.bin,0123", "...update fallito.", "Avvia il gioco")]
-    [InlineData(null, "Errore nella lista delle patch", "Aggiornami!")]
-    [InlineData("1.2.0;readme.txt.bin,0123", "È necessario aggiornare TMUpdater!", "Aggiornami!")]
-    public async Task PatchAll_KeepsTheFileUnlessTheListAndHashAllowIt(string? list, string message, string button)
+    [InlineData("1.1.1;readme.txt.bin,{hash}", "Skipping readme.txt, già patchato.", "Avvia il gioco", 51)]
+    [InlineData("1.1.1;readme.txt.bin,0123", "...update fallito.", "Aggiornami!", 50)]
+    [InlineData("1.1.1;broken.zip,0123", "Errore nel patchare", "Aggiornami!", 50)]
+    [InlineData("1.1.1;missing.txt.bin,0123", "Downloading: missing.txt.bin...errore:", "Aggiornami!", 50)]
+    [InlineData(null, "Errore nella lista delle patch", "Aggiornami!", 50)]
+    [InlineData("1.2.0;readme.txt.bin,0123", "È necessario aggiornare TMUpdater!", "Aggiornami!", 50)]
+    public async Task PatchAll_KeepsTheFileUnlessTheListAndHashAllowIt(string? list, string message, string button, int version)
     {
         var hash = Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Readme)));
         Lay(site: patches =>
         {
             Directory.Delete(Path.Combine(patches, "52"), true);
             File.Delete(Path.Combine(patches, "51/patches.txt"));
+            File.WriteAllText(Path.Combine(patches, "51/broken.zip"), "not a zip");
             if (list != null)
                 File.WriteAllText(Path.Combine(patches, "51/patches.txt"), list.Replace("{hash}", hash));
         });
@@ -67,6 +93,7 @@ public class UpdaterTests
         Assert.Contains(message, viewModel.RecapText);
         Assert.Equal(button, viewModel.ButtonText);
         Assert.Equal(Readme, File.ReadAllText(Install + "readme.txt"));
+        Assert.Equal($"client version 1.0.3\npatch version {version}\n", File.ReadAllText(Install + "patchversion.txt"));
     }
 
     [AvaloniaFact]
