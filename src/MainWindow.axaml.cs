@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 
 namespace TM_Updater
 {

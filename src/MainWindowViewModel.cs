@@ -9,14 +9,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
 using System.ComponentModel;
 using System.IO.Compression;
-using Avalonia;
-using Avalonia.Markup.Xaml;
 using Fossil;
 using TM_Updater.PatchService;
-using System.Runtime.CompilerServices;
 
 namespace TM_Updater;
 
