@@ -8,14 +8,14 @@ namespace TM_Updater
     public partial class MainWindow : Window
     {
         public static MainWindow Instance;
-        private static MainWindowViewModel _mw;
+        private static MainWindowViewModel _viewModel;
         
         public MainWindow()
         {
             InitializeComponent();
             Instance = this;
-            _mw =  new MainWindowViewModel();
-            DataContext = _mw;
+            _viewModel = new MainWindowViewModel();
+            DataContext = _viewModel;
         }
 
         private void Logo_OnPointerPressed(object sender, PointerPressedEventArgs e)
@@ -29,7 +29,7 @@ namespace TM_Updater
         /// </summary>
         private async void Window_Loaded(object sender, EventArgs e)
         {
-            await _mw.VersionCheck();
+            await _viewModel.VersionCheck();
         }
     }
 }

@@ -225,9 +225,9 @@ public class MainWindowViewModel : INotifyPropertyChanged
             ButtonActivation = false;
             if (_clientVersion != _patchlist[i].PatchId)
             {
-                var (minUpdater, dict) = await PatchFiles($"{UpdatesUrl}/tmpatches/{_patchlist[i].PatchUrl}");
+                var (minUpdater, patchHash) = await PatchFiles($"{UpdatesUrl}/tmpatches/{_patchlist[i].PatchUrl}");
                 _minUpdaterVersion = minUpdater;
-                if (dict != null && _minUpdaterVersion != null) // if null something went wrong
+                if (patchHash != null && _minUpdaterVersion != null) // if null something went wrong
                 {
 
                     if (_updaterVersion < _minUpdaterVersion)
@@ -244,7 +244,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
 
                     using (var client = new HttpClient())
                     {
-                        var patches = dict.ToDictionary(patch => patch.Key, patch => $"{UpdatesUrl}/tmpatches/{_patchlist[i].PatchUrl}/{patch.Key}");
+                        var patches = patchHash.ToDictionary(patch => patch.Key, patch => $"{UpdatesUrl}/tmpatches/{_patchlist[i].PatchUrl}/{patch.Key}");
                         
                         foreach (var patch in patches)
                         {
@@ -269,7 +269,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
                     
                     _currentPatch = _patchlist[i].PatchId;
 
-                    if (!await ApplyPatches(_currentPatch, dict))
+                    if (!await ApplyPatches(_currentPatch, patchHash))
                     {
                         _minUpdaterVersion = null;
                         return;
@@ -326,23 +326,23 @@ public class MainWindowViewModel : INotifyPropertyChanged
 
                     // Read original (probably) patched file.
 
-                    byte[] file1;
+                    byte[] originalFile;
                     await using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read,
                                      FileShare.Read))
                     {
-                        file1 = new byte[fileStream.Length];
-                        await fileStream.ReadAsync(file1);
+                        originalFile = new byte[fileStream.Length];
+                        await fileStream.ReadAsync(originalFile);
                     }
 
                     // Read patch file
-                    byte[] file2;
+                    byte[] patchFile;
                     await using (var fileStream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read))
                     {
-                        file2 = new byte[fileStream.Length];
-                        await fileStream.ReadAsync(file2);
+                        patchFile = new byte[fileStream.Length];
+                        await fileStream.ReadAsync(patchFile);
                     }
 
-                    var origHash = CalculateSha256(file1);
+                    var origHash = CalculateSha256(originalFile);
 
                     if (patchHash[file.Name] == origHash)
                     {
@@ -361,7 +361,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
                         try
                         {
                             // Apply patch to file.
-                            var outFile = Delta.Apply(file1, file2);
+                            var outFile = Delta.Apply(originalFile, patchFile);
                             
                             // In case of corruption we check if patch succesfully patched the file to the patched hash.
                             var patchedHash = CalculateSha256(outFile);
@@ -492,11 +492,11 @@ public class MainWindowViewModel : INotifyPropertyChanged
     {
         try
         {
-            using HttpClient wc = new();
-            var data = await wc.GetStringAsync(dirpath + "/patches.txt");
-            var mydata = data.Split(';');
-            var version = new Version(mydata[0]);
-            var patches = mydata[1..^0]
+            using HttpClient client = new();
+            var data = await client.GetStringAsync(dirpath + "/patches.txt");
+            var entries = data.Split(';');
+            var version = new Version(entries[0]);
+            var patches = entries[1..^0]
                 .Select(patchPair => patchPair.Split(','))
                 .Where(patchData => patchData.Length == 2)
                 .Where(patchData => IsInPatchesPath(patchData[0]))
