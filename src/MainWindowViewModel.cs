@@ -194,9 +194,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
             case "Avvia il gioco":
                 try
                 {
-                    bool windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
-
-                    if (windows)
+                    if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                     {
                         Process.Start("TmClient.exe");
                         Process.GetCurrentProcess().Kill();
@@ -286,7 +284,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
     private static string CalculateSha256(byte[] data)
     {
         using SHA256 sha256 = SHA256.Create();
-        byte[] hash = sha256.ComputeHash(data); // Pass the byte array directly
+        byte[] hash = sha256.ComputeHash(data);
         return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
     }
     
@@ -300,14 +298,13 @@ public class MainWindowViewModel : INotifyPropertyChanged
             var files = new DirectoryInfo(PatchesPath)
                 .EnumerateFiles()
                 .ToList();
-            var sortedList = files.OrderBy(x => x.Name);
 
             ApplyLength = files.Count;
             ApplyProgress = 0;
 
             const int maxAttempts = 10;
 
-            foreach (var file in sortedList)
+            foreach (var file in files.OrderBy(x => x.Name))
             {
 
                 var filePath = file.Name.LastIndexOf(".bin", StringComparison.Ordinal) switch
@@ -316,12 +313,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
                     _ => "/Applications/The Miracle.app/Contents/MacOS/" +
                          file.Name[..file.Name.LastIndexOf(".bin", StringComparison.Ordinal)]
                 };
-                if (
-                    File.Exists(filePath) &&
-                    !(
-                        new FileInfo(filePath).Extension == ".zip"
-                    )
-                )
+                if (File.Exists(filePath) && new FileInfo(filePath).Extension != ".zip")
                 {
 
                     // Read original (probably) patched file.
@@ -424,7 +416,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
             var currentVersionFile = (await File.ReadAllTextAsync("/Applications/The Miracle.app/Contents/MacOS/patchversion.txt")).Split('\n');
             currentVersionFile[1] = currentVersionFile[1].Replace(_clientVersion.ToString(), patch.ToString());
             
-            await File.WriteAllTextAsync("/Applications/The Miracle.app/Contents/MacOS//patchversion.txt", string.Join('\n', currentVersionFile));
+            await File.WriteAllTextAsync("/Applications/The Miracle.app/Contents/MacOS/patchversion.txt", string.Join('\n', currentVersionFile));
             _clientVersion = patch;
             RecapText = _stringB.AppendLine().ToString();
             return true;
@@ -496,7 +488,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
             var data = await client.GetStringAsync(dirpath + "/patches.txt");
             var entries = data.Split(';');
             var version = new Version(entries[0]);
-            var patches = entries[1..^0]
+            var patches = entries[1..]
                 .Select(patchPair => patchPair.Split(','))
                 .Where(patchData => patchData.Length == 2)
                 .Where(patchData => IsInPatchesPath(patchData[0]))
@@ -523,7 +515,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
 
     private static bool NeedsUpdate()
     {
-        var exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+        var exePath = Process.GetCurrentProcess().MainModule?.FileName;
         if (string.IsNullOrEmpty(exePath))
             return false;
 
@@ -549,7 +541,7 @@ public class MainWindowViewModel : INotifyPropertyChanged
             // Get the directory of the current executable
             // 1st Argument
             // "/Applications/The Miracle.app/Contents/MacOS/WELDAZO Updater" 
-            var exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+            var exePath = Process.GetCurrentProcess().MainModule?.FileName;
             if (string.IsNullOrEmpty(exePath))
                 return false;
 
